@@ -43,11 +43,11 @@ namespace org.talbetec.dispatching.tests
         public void Invoke_FromAnotherThread_RunsOnThePumpingThreadInOrder()
         {
             var ran = new List<string>();
-            var threads = new List<int>();
+            int ranOn = 0;
             Dispatcher.InitDispatcher();
             var worker = new Thread(() =>
             {
-                Dispatcher.invoke(() => { ran.Add("action"); threads.Add(Thread.CurrentThread.ManagedThreadId); });
+                Dispatcher.invoke(() => { ran.Add("action"); ranOn = Thread.CurrentThread.ManagedThreadId; });
                 Dispatcher.invoke(() => ran.Add("empty args"), new object[0]);
                 Dispatcher.invoke(new Task(() => ran.Add("task"), null));
             });
@@ -55,7 +55,7 @@ namespace org.talbetec.dispatching.tests
             worker.Join();
             Pump(() => ran.Count == 3);
             Assert.Equal(new[] { "action", "empty args", "task" }, ran);
-            Assert.Equal(Thread.CurrentThread.ManagedThreadId, threads[0]);
+            Assert.Equal(Thread.CurrentThread.ManagedThreadId, ranOn);
         }
 
         [Fact]
