@@ -17,6 +17,11 @@ namespace org.talbetec.dispatching
         static System.Collections.Generic.Queue<Task> tasks = null;
 
         /// <summary>
+        /// Guards the list of tasks, which invoke fills from any thread while the timer empties it
+        /// </summary>
+        private static readonly object tasksLock = new object();
+
+        /// <summary>
         /// If the initDispatcher function has been called, this flag will be set to TRUE...
         /// </summary>
         private static bool initialized = false;
@@ -90,11 +95,25 @@ namespace org.talbetec.dispatching
         private static void timer_Tick(object sender, EventArgs e)
         {
        
-            // The queue is drained fully in one tick, so a task that calls invoke from inside its
-            // own body has its new task run in this same tick.
-            while(tasks.Count>0)
+            // Only the tasks waiting when the tick starts are run, so a task that calls invoke from
+            // inside its own body has its new task run on the next tick.
+            int pending;
+            lock (tasksLock)
             {
-                Task temp=tasks.Dequeue();
+                pending = tasks.Count;
+            }
+            while(pending-- > 0)
+            {
+                Task temp;
+                lock (tasksLock)
+                {
+                    // InitDispatcher, called by a task, may have emptied the queue.
+                    if (tasks.Count == 0)
+                    {
+                        break;
+                    }
+                    temp=tasks.Dequeue();
+                }
                 // Null entries are accepted by invoke(Task) and are dropped here without a
                 // message.
                 if (temp == null)
@@ -112,9 +131,9 @@ namespace org.talbetec.dispatching
                 }
                 catch (Exception exc)
                 {
-                    // Only the message is written, and the loop goes on with the next task, so one
-                    // failing task never stops the others.
-                    Console.WriteLine("An error occured while dispatching a message: " + exc.Message);
+                    // Only the message is written (the task's own, not DynamicInvoke's wrapper), and
+                    // the loop goes on with the next task, so one failing task never stops the others.
+                    Console.WriteLine("An error occured while dispatching a message: " + (exc.InnerException ?? exc).Message);
                 }
 
             }
@@ -154,7 +173,10 @@ namespace org.talbetec.dispatching
                 throw new Exception("Dispatcher has not been initialized! Call the initDispatcher function (once) when starting the application...");
             }
          
+            lock (tasksLock)
+            {
                 tasks.Enqueue(order);
+            }
             
         }
     }

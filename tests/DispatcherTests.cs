@@ -56,6 +56,22 @@ namespace org.talbetec.dispatching.tests
             Pump(() => ran.Count == 3);
             Assert.Equal(new[] { "action", "empty args", "task" }, ran);
             Assert.Equal(Thread.CurrentThread.ManagedThreadId, ranOn);
+
+            // Two workers queue while this thread drains the queue: no task is lost.
+            int count = 0;
+            Action queueMany = () => { for (int i = 0; i < 200000; i++) Dispatcher.invoke(() => count++); };
+            var workers = new[] { new Thread(() => queueMany()), new Thread(() => queueMany()) };
+            Array.ForEach(workers, w => w.Start());
+            Pump(() => Array.TrueForAll(workers, w => !w.IsAlive) && count == 400000);
+            Assert.Equal(400000, count);
+
+            // A task that queues itself again runs once a tick, so the pumping thread is not held.
+            int again = 0;
+            Action requeue = null;
+            requeue = () => { if (++again < 1000) Dispatcher.invoke(requeue); };
+            Dispatcher.invoke(requeue);
+            Pump(() => again > 0);
+            Assert.InRange(again, 1, 999);
         }
 
         [Fact]
