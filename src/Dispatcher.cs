@@ -104,7 +104,7 @@ namespace org.talbetec.dispatching
             }
             while(pending-- > 0)
             {
-                Task temp;
+                Task task;
                 lock (tasksLock)
                 {
                     // InitDispatcher, called by a task, may have emptied the queue.
@@ -112,22 +112,22 @@ namespace org.talbetec.dispatching
                     {
                         break;
                     }
-                    temp=tasks.Dequeue();
+                    task=tasks.Dequeue();
                 }
                 // Null entries are accepted by invoke(Task) and are dropped here without a
                 // message.
-                if (temp == null)
+                if (task == null)
                 {
                     continue;
                 }
-                Action m = temp.getMethod();
-                if (null ==m)
+                Action method = task.getMethod();
+                if (null ==method)
 		            continue;
                 try
                 {
                     // Action takes no parameters, so null or an empty array works here, while any
                     // other array makes DynamicInvoke throw and ends up in the catch below.
-                    m.DynamicInvoke(temp.getArgs());
+                    method.DynamicInvoke(task.getArgs());
                 }
                 catch (Exception exc)
                 {
